@@ -116,10 +116,10 @@ namespace Skald.Client
             if (profile == null) return;
             var pkg = new ZPackage();
             pkg.Write(Net.Protocol.Version);
-            pkg.Write(SkaldPlugin.Version);
+            pkg.Write(SkaldPlugin.PluginVersion);
             pkg.Write(profile.GetPlayerID());
             pkg.Write(profile.GetName() ?? "");
-            ZRoutedRpc.instance.InvokeRoutedRPC(Net.MessageType.Hello, pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(Net.Protocol.RpcHello, pkg);
         }
 
         private static void SendReport()
@@ -163,7 +163,7 @@ namespace Skald.Client
             // server finds it by reading past the stat list.
             if (explored >= 0f) { pkg.Write(explored); _lastExplored = explored; }
 
-            ZRoutedRpc.instance.InvokeRoutedRPC(Net.MessageType.Report, pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(Net.Protocol.RpcReport, pkg);
             // LastSent is updated only after the send call, so a packet that fails to be built is
             // retried with the same values.
             foreach (var kv in changed) LastSent[kv.Key] = kv.Value;

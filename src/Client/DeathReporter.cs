@@ -45,7 +45,7 @@ namespace Skald.Client
                 pkg.Write((int)type);
                 pkg.Write(name ?? "");
                 pkg.Write(key ?? "");
-                ZRoutedRpc.instance.InvokeRoutedRPC(Net.MessageType.Death, pkg);
+                ZRoutedRpc.instance.InvokeRoutedRPC(Net.Protocol.RpcDeath, pkg);
             }
             catch (Exception e) { SkaldPlugin.Log.LogWarning("Could not report death: " + e.Message); }
         }

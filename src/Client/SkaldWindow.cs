@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BepInEx;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using Skald.Server;
 using TMPro;

@@ -3,13 +3,11 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using Skald.Client;
 using Skald.Server;
-using Skald.Shared;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using UnityEngine;
-using Valheim.SettingsGui;
 
 namespace Skald.Server
 {

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Valheim.SettingsGui;
 
 namespace Skald.Server
 {
