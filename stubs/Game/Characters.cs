@@ -31,6 +31,7 @@ public class Character : MonoBehaviour
 
     public virtual string GetHoverName() => Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
     public bool IsBoss() => m_boss;
+    public ZDOID GetZDOID() => GetComponent<ZNetView>()?.m_zdo?.m_uid ?? ZDOID.None;
     public bool IsDead() => m_dead;
 
     /// <summary>Takes a hit; at no health left the character dies with that hit as its last.</summary>
