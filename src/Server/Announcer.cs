@@ -18,6 +18,8 @@ namespace Skald.Server
 
         public static void MarkModded(long peerUid)
         {
+            // A listen host's own game says hello too, but Broadcast already shows it everything.
+            if (peerUid == ZNet.GetUID()) return;
             ModdedPeers.Add(peerUid);
         }
 

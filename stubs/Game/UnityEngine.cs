@@ -128,6 +128,8 @@ namespace UnityEngine
             return default;
         }
 
+        public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
+
         public T[] GetComponentsInChildren<T>()
         {
             var list = new List<T>(Components.OfType<T>());
