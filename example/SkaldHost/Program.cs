@@ -19,6 +19,7 @@ namespace SkaldHost
             "  /move NAME X Z          a player walks to X Z                      /time SECONDS  the world clock jumps\n" +
             "  /wait SECONDS           frames pass                                /save          the world is saved\n" +
             "  /die CAUSE [KILLER]     you die (Fall, Drowning, EnemyHit Troll, PlayerHit NAME, ...)\n" +
+            "  /death NAME CAUSE [KILLER]  another player dies\n" +
             "  /spawn PREFAB [X Z]     a creature appears                         /kill PREFAB   you kill one\n" +
             "  /key NAME               a world flag is set (defeated_eikthyr)     /raid NAME [X Z] | /raid end\n" +
             "  /stat NAME VALUE        one of your stats changes                  /explore PERCENT  your map\n" +
@@ -117,6 +118,7 @@ namespace SkaldHost
                 case "/wait": session.Wait(F(1)); break;
                 case "/save": session.Save(); break;
                 case "/die": session.Die((HitData.HitType)Enum.Parse(typeof(HitData.HitType), w[1], true), w.Length > 2 ? Rest(2) : null); break;
+                case "/death": session.RemoteDie(w[1], (HitData.HitType)Enum.Parse(typeof(HitData.HitType), w[2], true), w.Length > 3 ? w[3] : null); break;
                 case "/spawn": session.Spawn(w[1], w.Length > 3 ? new Vector3(F(2), 0, F(3)) : session.LocalPlayer.transform.position + new Vector3(10, 0, 0)); break;
                 case "/kill": session.Kill(w[1]); break;
                 case "/key": session.GlobalKey(w[1]); break;

@@ -410,6 +410,26 @@ namespace SkaldHost
             LocalPlayer.Respawn();
         }
 
+        /// <summary>A remote player dies; their game reports it as Skald's client does.</summary>
+        public void RemoteDie(string name, HitData.HitType cause, string killer = null)
+        {
+            var peer = Remote(name);
+            if (peer == null) { Say("[host] Nobody called " + name + " is connected."); return; }
+            string key = "";
+            if (!string.IsNullOrEmpty(killer))
+            {
+                var prefab = ZNetScene.instance.GetPrefab(killer);
+                key = Remote(killer) != null ? "player:" + Remote(killer).m_playerName : prefab?.GetComponent<Character>()?.m_name ?? killer;
+                killer = Remote(killer)?.m_playerName ?? Localization.instance.Localize(key);
+            }
+            var pkg = new ZPackage();
+            pkg.Write(3);
+            pkg.Write((int)cause);
+            pkg.Write(killer ?? "");
+            pkg.Write(key);
+            From(peer, "Skald_Death", pkg);
+        }
+
         public void GlobalKey(string key) => ZoneSystem.instance.GlobalKeyAdd(key);
 
         public void Raid(string name, Vector3 at) => RandEventSystem.instance.SetRandomEvent(name == null ? null : new RandomEvent { m_name = name }, at);

@@ -231,8 +231,8 @@ namespace Skald.Server
             {
                 ZNet z = ZNet.instance;
                 if (z == null) return false;
-                // A present local player also counts as still here.
-                return z.GetPeer(peerUid) != null || SkaldRuntime.HasLocalPlayer;
+                // A listen host's own player, who is no peer, counts as still here while present.
+                return z.GetPeer(peerUid) != null || SkaldRuntime.HasLocalPlayer && peerUid == ZNet.GetUID();
             }
             catch (Exception) { return false; }
         }
