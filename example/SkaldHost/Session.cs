@@ -20,7 +20,7 @@ namespace SkaldHost
 
     public sealed class Session : IDisposable
     {
-        public const float FrameSeconds = 0.05f;
+        public const float FrameSeconds = 0.04f;
         private const long ServerUid = 1;
 
         private readonly List<GameObject> _objects = new List<GameObject>();
@@ -333,7 +333,8 @@ namespace SkaldHost
         {
             var peer = Remote(name);
             if (peer == null) { Say("[host] Nobody called " + name + " is connected."); return; }
-            if (text.TrimStart().StartsWith("!"))
+            // Their game's Skald sends its own commands to the server, and everything else to chat.
+            if (Regex.IsMatch(text, @"^\s*!(skald|deaths|top|recap|world|announce|announcements)\b", RegexOptions.IgnoreCase))
             {
                 var pkg = new ZPackage();
                 pkg.Write(3);

@@ -55,7 +55,7 @@ namespace Skald.Server
         {
             var sb = new StringBuilder();
             sb.AppendLine("Server clock: " + Announcements.ClockNow());
-            foreach (var row in Rows()) sb.AppendLine(row);
+            foreach (var row in Rows(" -> ")) sb.AppendLine(row);
             return sb.ToString();
         }
 
@@ -67,18 +67,19 @@ namespace Skald.Server
             return seconds.ToString("0.##", CultureInfo.InvariantCulture) + "s";
         }
 
-        private static List<string> Rows()
+        // Chat shows no angle brackets, so rows said in chat point with words instead.
+        private static List<string> Rows(string to)
         {
             var rows = new List<string>();
             foreach (var e in Announcements.All())
-                rows.Add("[" + (e.Enabled ? "on" : "off") + "] " + e.Id + " - " + e.When + " -> " + e.To + " (" + Phrases.Plural(e.Lines.Count, "line") + ")");
+                rows.Add("[" + (e.Enabled ? "on" : "off") + "] " + e.Id + " - " + e.When + to + e.To + " (" + Phrases.Plural(e.Lines.Count, "line") + ")");
             return rows;
         }
 
         private static List<string> List()
         {
             var lines = new List<string> { "Server clock: " + Announcements.ClockNow() };
-            var rows = Rows();
+            var rows = Rows(", to ");
             if (rows.Count == 0) lines.Add("No announcements are set up. Add one with !announce add, or in announcements.json.");
             lines.AddRange(rows);
             return lines;
@@ -119,7 +120,7 @@ namespace Skald.Server
             if (entry == null) return new List<string> { "Not added: " + problem };
             if (seconds != null) entry.BannerSeconds = Announcements.Seconds(seconds, 0);
             if (delay != null) entry.DelaySeconds = Math.Min(1800, Announcements.Seconds(delay, -1));
-            return Done(Announcements.Add(entry), "Added \"" + entry.Id + "\": " + entry.When + " -> " + entry.To + ", " + Phrases.Plural(entry.Lines.Count, "line") + ".");
+            return Done(Announcements.Add(entry), "Added \"" + entry.Id + "\": " + entry.When + ", to " + entry.To + ", " + Phrases.Plural(entry.Lines.Count, "line") + ".");
         }
 
         // The announcements' own calls answer null on success and the reason otherwise.

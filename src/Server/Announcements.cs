@@ -319,7 +319,8 @@ namespace Skald.Server
         {
             // Any failure reads as nobody online, which holds back every entry that requires
             // players.
-            try { return ZNet.instance != null ? ZNet.instance.GetPeerConnections() : 0; }
+            // A listen host's own player is no connection, but is as online as anyone.
+            try { return ZNet.instance != null ? ZNet.instance.GetPeerConnections() + (SkaldRuntime.HasLocalPlayer ? 1 : 0) : 0; }
             catch (Exception) { return 0; }
         }
 

@@ -20,7 +20,7 @@ namespace Skald.Tests
             {
                 game.Session.Join("Ragnar");
                 game.Session.Spawn("Troll", new Vector3(25, 0, 20));
-                game.Wait(1);
+                game.Wait(1.1);
 
                 string fall = SkaldLine(game, () => { game.Session.Die(HitData.HitType.Fall); game.Wait(0.5); });
                 Assert.Contains("Bjorn", fall);
@@ -69,14 +69,14 @@ namespace Skald.Tests
                 Assert.Equal(1, game.Count("[chat] Skald: Troll has now killed Bjorn 5 times since the grudge began.") + game.Count("[chat] Skald: 5 times, Bjorn. Troll is starting to enjoy this."));
 
                 game.Session.Chat("!deaths");
-                game.Wait(1);
+                game.Wait(1.1);
                 Assert.True(game.Saw("Nemesis: Troll (5 since the last reckoning)"));
 
                 game.Session.Kill("Troll");
                 game.Wait(0.5);
                 Assert.True(game.Saw("[chat] Skald: Bjorn finally put down Troll. The grudge is settled.") || game.Saw("[chat] Skald: Vengeance: Bjorn has killed Troll at last."));
                 game.Session.Chat("!deaths");
-                game.Wait(1);
+                game.Wait(1.1);
                 Assert.True(game.Saw("No active grudges."));
             }
         }
@@ -91,7 +91,7 @@ namespace Skald.Tests
                 game.Session.RemoteDie("Ragnar", HitData.HitType.PlayerHit, "Ragnar");
                 game.Wait(10.5);
                 game.Session.RemoteDie("Ragnar", HitData.HitType.PlayerHit, "Ragnar");
-                game.Wait(1);
+                game.Wait(1.1);
                 var ragnar = Skald.Server.SkaldStore.FindByName("Ragnar");
                 Assert.Equal(new[] { "player:Ragnar" }, ragnar.Nemeses);
                 // A self-kill settles nothing, since nobody else was on the other end.
@@ -117,10 +117,10 @@ namespace Skald.Tests
                 Assert.Equal(1, game.Lines.Count(l => l.StartsWith("[chat] Skald: ") && l.Contains("Ragnar") && l.Contains("5 days")));
 
                 game.Session.RemoteDie("Ragnar", HitData.HitType.Drowning);
-                game.Wait(1);
+                game.Wait(1.1);
                 Assert.True(game.Saw("That ends a 5-day streak."));
                 game.Session.RemoteChat("Ragnar", "!skald");
-                game.Wait(1);
+                game.Wait(1.1);
                 Assert.True(game.Saw("[to Ragnar] private Skald: Streak: 0 days (best 5)"));
             }
         }
@@ -169,7 +169,7 @@ namespace Skald.Tests
                 game.Wait(6);
                 game.Session.GlobalKey("defeated_eikthyr");
                 game.Session.Die(HitData.HitType.Fall);
-                game.Wait(1);
+                game.Wait(1.1);
 
                 game.Session.Join("Ragnar");
                 game.Wait(5.1);
@@ -218,14 +218,14 @@ namespace Skald.Tests
             {
                 RecordsTests.Announce(game, @"[ { ""id"": ""raid"", ""when"": ""raid"", ""to"": ""banner"", ""lines"": [""To arms! ({detail})""] } ]");
                 game.Session.Join("Ragnar", at: new Vector3(400, 0, 400));
-                game.Wait(1);
+                game.Wait(1.1);
                 game.Session.Raid("army_eikthyr", new Vector3(410, 0, 400));
                 game.Wait(0.5);
                 Assert.True(game.Saw("[chat] Skald: Boar and neck are massing on Ragnar's base. Eikthyr sent them."));
                 Assert.True(game.Saw("[banner] To arms! (army_eikthyr)"));
                 game.Session.RemoteDie("Ragnar", HitData.HitType.EnemyHit, "Boar");
                 game.Session.Die(HitData.HitType.Fall);
-                game.Wait(1);
+                game.Wait(1.1);
                 game.Session.Raid(null, Vector3.zero);
                 game.Wait(0.5);
                 Assert.True(game.Saw("[chat] Skald: The raid on Ragnar's base is over. Casualties: 1 (Ragnar)."));
@@ -245,7 +245,7 @@ namespace Skald.Tests
                 File.WriteAllText(file, @"{ ""mode"": ""replace"",
                   ""deaths"": { ""byCause"": { ""fall"": [""{player} met the ground."", 5], ""Gravity"": [""x""] } } }");
                 game.Session.Chat("!skald reload");
-                game.Wait(1);
+                game.Wait(1.1);
                 Assert.True(game.Saw("messages.json: unknown cause \"Gravity\" in deaths.byCause."));
                 Assert.True(game.Saw("messages.json: deaths.byCause.fall entry 2 is not text in quotes."));
                 game.Session.Die(HitData.HitType.Fall);
@@ -262,7 +262,7 @@ namespace Skald.Tests
 
                 File.WriteAllText(file, "{ \"mode\": ");
                 game.Session.Chat("!skald reload");
-                game.Wait(1);
+                game.Wait(1.1);
                 Assert.True(game.Saw("using the built-in messages for this session. The file has not been changed."));
                 Assert.Equal("{ \"mode\": ", File.ReadAllText(file));
                 Assert.Equal(Skald.Server.DeathMessages.DefaultsByCause().Values.Sum(v => v.Length) + Skald.Server.DeathMessages.DefaultsFallback().Length

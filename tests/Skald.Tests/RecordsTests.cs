@@ -92,11 +92,12 @@ namespace Skald.Tests
 
                 game.Session.Kill("Troll");
                 game.Session.Kill("Troll");
-                game.Wait(1);
+                game.Wait(1.1);
                 Assert.True(game.Saw("[banner] Bjorn earned \"Troll Toppler\""));
 
+                // The map is measured once a minute, and reported with the next report after.
                 game.Session.Explore(3);
-                game.Wait(31);
+                game.Wait(95);
                 Assert.True(game.Saw("[banner] Bjorn earned \"Mapmaker\""));
 
                 game.Session.Move("Ragnar", 30, 30);
@@ -150,7 +151,7 @@ namespace Skald.Tests
                 File.WriteAllText(file, old);
                 File.Delete(Path.Combine(game.SkaldConfigDir, "achievements.offered.txt"));
                 game.Session.Chat("!skald reload");
-                game.Wait(1);
+                game.Wait(1.1);
                 Assert.True(game.Saw("Added 5 new built-in achievement(s) to achievements.json"));
                 Assert.Equal(old, File.ReadAllText(file + ".bak"));
                 var ids = Skald.Server.CatalogFile.ParseFile(File.ReadAllText(file), new List<string>()).Select(d => d.Id).ToList();
@@ -159,9 +160,9 @@ namespace Skald.Tests
 
                 // The admin deletes one; it stays deleted.
                 File.WriteAllText(file, old);
-                game.Wait(1);
+                game.Wait(1.1);
                 game.Session.Chat("!skald reload");
-                game.Wait(1);
+                game.Wait(1.1);
                 Assert.Equal(old, File.ReadAllText(file));
                 Assert.True(game.Saw("Reread achievements.json, messages.json and announcements.json: 1 achievements"));
             }
@@ -175,7 +176,7 @@ namespace Skald.Tests
                 string file = Path.Combine(game.SkaldConfigDir, "achievements.json");
                 File.WriteAllText(file, "{ \"achievements\": [ { \"id\": \"x\" ");
                 game.Session.Chat("!skald reload");
-                game.Wait(1);
+                game.Wait(1.1);
                 Assert.True(game.Saw("Could not read " + file));
                 Assert.Equal("{ \"achievements\": [ { \"id\": \"x\" ", File.ReadAllText(file));
                 Assert.Equal(Skald.Server.AchievementCatalog.Defaults().Count, Skald.Server.AchievementCatalog.All.Count);
@@ -183,7 +184,7 @@ namespace Skald.Tests
                 File.WriteAllText(file, "{ \"achievements\": [ { \"id\": \"a\", \"type\": \"stat\", \"stat\": \"Nonsense\", \"target\": 1 },"
                     + " { \"id\": \"b\", \"type\": \"biome\", \"biome\": \"Swamp\" }, 7 ] }");
                 game.Session.Chat("!skald reload");
-                game.Wait(1);
+                game.Wait(1.1);
                 Assert.True(game.Saw("achievements.json: 'a' has an unknown stat 'Nonsense'; skipped."));
                 Assert.True(game.Saw("achievements.json: entry 3 is not an object."));
                 Assert.Equal(new[] { "b" }, Skald.Server.AchievementCatalog.All.Select(a => a.Id));
@@ -238,7 +239,7 @@ namespace Skald.Tests
                 var astrid = game.Session.Join("Astrid");
                 int heard = 0;
                 ZRoutedRpc.instance.Register<ZPackage>("SomeoneElses", (sender, pkg) => heard++);
-                game.Wait(1);
+                game.Wait(1.1);
                 game.Forget();
 
                 game.Session.RemoteChat("Ragnar", "!skald", astrid.m_uid);
@@ -273,9 +274,9 @@ namespace Skald.Tests
                 game.Restart();
                 game.Wait(6);
                 game.Session.Chat("!skald Ragnar");
-                game.Wait(1);
+                game.Wait(1.1);
                 game.Session.Chat("!deaths");
-                game.Wait(1);
+                game.Wait(1.1);
                 Assert.True(game.Saw("Ragnar - 1/5 achievements"));
                 Assert.True(game.Saw("Bjorn has died 1 time."));
                 Assert.True(game.Saw("Skald's records for Midgard: 2 player(s)"));
