@@ -407,8 +407,9 @@ namespace SkaldHost
                     ?? Spawn(ZNetScene.instance.GetPrefab(killer)?.name ?? killer, LocalPlayer.transform.position + new Vector3(3, 0, 0));
                 hit.m_attacker = by.GetComponent<ZNetView>().m_zdo.m_uid;
             }
+            // Whoever died last time has stood up again by now.
+            if (LocalPlayer.IsDead()) LocalPlayer.Respawn();
             LocalPlayer.Damage(hit);
-            LocalPlayer.Respawn();
         }
 
         /// <summary>A remote player dies; their game reports it as Skald's client does.</summary>
