@@ -81,10 +81,9 @@ namespace Skald.Server
                 if (slot.Forget)
                 {
                     slot.Forget = false;
+                    // The hook fingerprint stays: IdFor reads it before Update writes it again, so
+                    // dropping it would make the repost's own id count for nothing.
                     SkaldStore.World.Pinned.Remove(entry.Key);
-                    // Dropping the hook fingerprint here is harmless, because the next Update
-                    // writes it again.
-                    SkaldStore.World.PinnedHook.Remove(entry.Key);
                     SkaldStore.MarkDirty();
                 }
                 string learned = slot.Learned;

@@ -76,7 +76,7 @@ namespace Skald.Tests
 
         public void Dispose()
         {
-            if (Environment.GetEnvironmentVariable("SKALD_TEST_DUMP") is string dump) File.WriteAllLines(dump, Lines);
+            if (Environment.GetEnvironmentVariable("SKALD_TEST_DUMP") is string dump) File.AppendAllLines(dump, Lines);
             Session.Dispose();
             try { Directory.Delete(Dir, true); } catch (Exception) { }
         }
