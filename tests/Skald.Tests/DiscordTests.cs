@@ -235,6 +235,8 @@ namespace Skald.Tests
                 string again = Took.Last(t => t.StartsWith("POST") && Titles(t) == "Midgard - online").Split(' ')[1];
                 Assert.True(Until(game, () => Skald.Server.SkaldStore.World.Pinned.TryGetValue("status", out var kept) && kept == again));
 
+                // The last edit at a stop is one try, so the webhook's allowance is let refill first.
+                Thread.Sleep((int)(WebhookServer.BurstSeconds * 1000) + 100);
                 game.Restart();
                 Assert.True(Until(game, () => Took.Any(t => t.StartsWith("PATCH " + again) && t.Contains("Midgard - offline"))));
                 Assert.True(Until(game, () => Took.Count(t => t.StartsWith("PATCH " + again) && Titles(t) == "Midgard - online") >= 1));
