@@ -320,6 +320,12 @@ namespace SkaldHost
             if (peer == null) return;
             ZNet.instance.RemovePeer(peer);
             _remote.Remove(name);
+            // Their character goes with them.
+            var body = ZNetScene.instance.FindInstance(peer.m_characterID);
+            ZNetScene.instance.RemoveInstance(peer.m_characterID);
+            var zdo = ZDOMan.instance.GetZDO(peer.m_characterID);
+            if (zdo != null) ZDOMan.instance.DestroyZDO(zdo);
+            if (body != null) UnityEngine.Object.Destroy(body);
         }
 
         /// <summary>A routed message from a remote player's connection, claiming to come from <paramref name="claimedSender"/>.</summary>
