@@ -29,6 +29,9 @@ namespace SkaldHost
         private GameObject _canvas;
         private string _centre = "";
         private long _nextUid = 2;
+        private float _diedAt;
+        // Remote players whose Skald is still waiting for the server's answer, and when it asks again.
+        private readonly Dictionary<ZNetPeer, (int Tries, float Next)> _knocking = new Dictionary<ZNetPeer, (int, float)>();
 
         /// <summary>Everything a player or admin would see, a line at a time: chat, banners, what remote players are sent, the log.</summary>
         public event Action<string> Output;
@@ -220,6 +223,9 @@ namespace SkaldHost
             Input.EndFrame();
             ZInput.MouseScroll = 0f;
             Deliver();
+            Knock();
+            // The dead stand up again once the game has shown them the death screen.
+            if (LocalPlayer != null && LocalPlayer.IsDead() && Time.time - _diedAt > 5f) LocalPlayer.Respawn();
             var centre = MessageHud.instance?.m_messageCenterText;
             if (centre != null && centre.text != _centre)
             {
@@ -253,6 +259,23 @@ namespace SkaldHost
         /// <summary>Rich text as it reads on screen: the tags don't show.</summary>
         public static string Plain(string text) => Regex.Replace(text ?? "", "<[^>]*>", "");
 
+        private void Knock()
+        {
+            foreach (var pair in _knocking.ToList())
+            {
+                var peer = pair.Key;
+                if (pair.Value.Tries >= 6 || Remote(peer.m_playerName) != peer) { _knocking.Remove(peer); continue; }
+                if (Time.time < pair.Value.Next) continue;
+                _knocking[peer] = (pair.Value.Tries + 1, Time.time + 5f);
+                var hello = new ZPackage();
+                hello.Write(3);
+                hello.Write("0.5.2");
+                hello.Write(PlayerId(peer.m_playerName));
+                hello.Write(peer.m_playerName);
+                From(peer, "Skald_Hello", hello);
+            }
+        }
+
         /// <summary>What this process sent to remote players, as their games would show it.</summary>
         private void Deliver()
         {
@@ -272,6 +295,7 @@ namespace SkaldHost
                         Say(to + kind + label + ": " + Plain(primary) + (secondary.Length > 0 ? " - " + Plain(secondary) : ""));
                     }
                     else Say(to + method);
+                    if (method == "Skald_Ack") _knocking.Remove(peer);
                 }
                 peer.m_inbox.Clear();
             }
@@ -300,15 +324,8 @@ namespace SkaldHost
             };
             ZNet.instance.AddPeer(peer);
             _remote[name] = peer;
-            if (withSkald)
-            {
-                var hello = new ZPackage();
-                hello.Write(3);
-                hello.Write("0.5.2");
-                hello.Write(id);
-                hello.Write(name);
-                From(peer, "Skald_Hello", hello);
-            }
+            // Their Skald says hello now, and again every five seconds until answered, six times at most.
+            if (withSkald) _knocking[peer] = (0, Time.time);
             return peer;
         }
 
@@ -415,6 +432,7 @@ namespace SkaldHost
             }
             // Whoever died last time has stood up again by now.
             if (LocalPlayer.IsDead()) LocalPlayer.Respawn();
+            _diedAt = Time.time;
             LocalPlayer.Damage(hit);
         }
 
