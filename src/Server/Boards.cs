@@ -274,7 +274,7 @@ namespace Skald.Server
         // Discord caps a field at 1024 chars and a description at 4096. Everything here is output we
         // built (numbers, enum names, a player name already cleaned of chat markup), so the limits are
         // guards against something unusual rather than against abuse.
-        private static JsonValue Embed(string title, string description, int colour)
+        internal static JsonValue Embed(string title, string description, int colour)
         {
             var embed = JsonValue.NewObject();
             embed.Set("title", JsonValue.Of(title));
@@ -283,7 +283,7 @@ namespace Skald.Server
             return embed;
         }
 
-        private static JsonValue Field(string name, string value, bool inline)
+        internal static JsonValue Field(string name, string value, bool inline)
         {
             var field = JsonValue.NewObject();
             field.Set("name", JsonValue.Of(name));
@@ -292,7 +292,7 @@ namespace Skald.Server
             return field;
         }
 
-        private static JsonValue Footer(string text)
+        internal static JsonValue Footer(string text)
         {
             var footer = JsonValue.NewObject();
             footer.Set("text", JsonValue.Of("Skald 0.5.2 · " + text));
@@ -317,7 +317,7 @@ namespace Skald.Server
         /// line must not be able to tag @everyone; Discord allows the empty <c>parse</c> array for
         /// exactly this.
         /// </summary>
-        private static string Wrap(JsonValue embed)
+        internal static string Wrap(JsonValue embed)
         {
             var embeds = JsonValue.NewArray();
             embeds.Add(embed);

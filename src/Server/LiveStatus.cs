@@ -48,55 +48,31 @@ namespace Skald.Server
             return !string.IsNullOrEmpty(url) && url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? url : null;
         }
 
+        // Built like the boards: an embed, its fields, and no pings whatever a player's name says.
         private static string Message(bool online)
         {
             string server = SkaldConfig.StatusServerName.Value;
             if (string.IsNullOrEmpty(server) && ZNet.instance != null) server = ZNet.instance.GetWorldName();
-            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            string title = (server ?? "The server") + (online ? " - online" : " - offline");
+            if (!online)
+            {
+                var down = Boards.Embed(title, "The server is down. Last seen <t:" + DateTimeOffset.UtcNow.ToUnixTimeSeconds() + ":R>.", 0xD1495B);
+                down.Set("footer", Boards.Footer("Skald's status message"));
+                return Boards.Wrap(down);
+            }
 
-            var embed = JsonValue.NewObject();
-            embed.Set("title", JsonValue.Of((server ?? "The server") + (online ? " - online" : " - offline")));
+            var names = ZNet.instance != null
+                ? ZNet.instance.GetConnectedPeers().Select(p => SafeText.Clean(p.m_playerName, 40)).Where(n => n.Length > 0).ToList()
+                : new System.Collections.Generic.List<string>();
+            var embed = Boards.Embed(title, names.Count == 0 ? "Nobody is on. The mead is getting warm."
+                : Phrases.Plural(names.Count, "player") + " on: " + string.Join(", ", names), 0x5B8C5A);
             var fields = JsonValue.NewArray();
-            if (online)
-            {
-                var names = ZNet.instance != null
-                    ? ZNet.instance.GetConnectedPeers().Select(p => SafeText.Clean(p.m_playerName, 40)).Where(n => n.Length > 0).ToList()
-                    : new System.Collections.Generic.List<string>();
-                embed.Set("description", JsonValue.Of(names.Count == 0 ? "Nobody is on. The mead is getting warm."
-                    : Phrases.Plural(names.Count, "player") + " on: " + string.Join(", ", names)));
-                embed.Set("color", JsonValue.Of(0x5B8C5A));
-                fields.Add(Field("Up since", "<t:" + _started + ":R>"));
-                if (Watchdog.LastProcessMb > 0) fields.Add(Field("Memory", Watchdog.LastProcessMb.ToString("N0", CultureInfo.InvariantCulture) + " MB"));
-                if (Watchdog.LastZdos > 0) fields.Add(Field("World objects", WorldCensus.N(Watchdog.LastZdos)));
-            }
-            else
-            {
-                embed.Set("description", JsonValue.Of("The server is down. Last seen <t:" + now + ":R>."));
-                embed.Set("color", JsonValue.Of(0xD1495B));
-            }
+            fields.Add(Boards.Field("Up since", "<t:" + _started + ":R>", true));
+            if (Watchdog.LastProcessMb > 0) fields.Add(Boards.Field("Memory", Watchdog.LastProcessMb.ToString("N0", CultureInfo.InvariantCulture) + " MB", true));
+            if (Watchdog.LastZdos > 0) fields.Add(Boards.Field("World objects", WorldCensus.N(Watchdog.LastZdos), true));
             embed.Set("fields", fields);
-            var footer = JsonValue.NewObject();
-            footer.Set("text", JsonValue.Of("Skald " + SkaldPlugin.PluginVersion + " · updated every " + SkaldConfig.LiveStatusIntervalSeconds.Value + " s"));
-            embed.Set("footer", footer);
-
-            var embeds = JsonValue.NewArray();
-            embeds.Add(embed);
-            // No pings, whatever a player's name says.
-            var mentions = JsonValue.NewObject();
-            mentions.Set("parse", JsonValue.NewArray());
-            var root = JsonValue.NewObject();
-            root.Set("embeds", embeds);
-            root.Set("allowed_mentions", mentions);
-            return Json.Write(root);
-        }
-
-        private static JsonValue Field(string name, string value)
-        {
-            var field = JsonValue.NewObject();
-            field.Set("name", JsonValue.Of(name));
-            field.Set("value", JsonValue.Of(value));
-            field.Set("inline", JsonValue.Of(true));
-            return field;
+            embed.Set("footer", Boards.Footer("updated every " + SkaldConfig.LiveStatusIntervalSeconds.Value + " s"));
+            return Boards.Wrap(embed);
         }
     }
 }
