@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 
 namespace Skald.Util;
@@ -126,6 +127,23 @@ internal static class Json
                 break;
             case JsonValue.Kind.Object:
                 if (value.Object.Count == 0) { sb.Append("{}"); break; }
+                // An object of plain values is one line, so a list of them reads a line an entry
+                // and an entry added later can be given the same line's indent.
+                if (level >= 0 && value.Object.Values.All(v => v == null || v.Type != JsonValue.Kind.Array && v.Type != JsonValue.Kind.Object))
+                {
+                    sb.Append("{ ");
+                    bool firstPlain = true;
+                    foreach (var pair in value.Object)
+                    {
+                        if (!firstPlain) sb.Append(", ");
+                        firstPlain = false;
+                        Quote(sb, pair.Key);
+                        sb.Append(": ");
+                        Write(sb, pair.Value, -1);
+                    }
+                    sb.Append(" }");
+                    break;
+                }
                 sb.Append('{');
                 bool first = true;
                 foreach (var pair in value.Object)
