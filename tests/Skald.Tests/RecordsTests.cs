@@ -314,5 +314,39 @@ namespace Skald.Tests
                 Assert.Contains("defeated_eikthyr", Skald.Server.SkaldStore.World.Unlocked);
             }
         }
+
+        private static ZPackage Report(long id, string name, params (int Index, float Value)[] stats)
+        {
+            var pkg = new ZPackage();
+            pkg.Write(3);
+            pkg.Write(id);
+            pkg.Write(name);
+            pkg.Write(stats.Length);
+            foreach (var (index, value) in stats) { pkg.Write(index); pkg.Write(value); }
+            return pkg;
+        }
+
+        [Fact]
+        public void Malformed_reports_are_skipped_entry_by_entry_or_whole_and_lifetime_stats_count_when_asked()
+        {
+            using (var game = WithCatalog(TestGame.Quick("Achievements.CountLifetimeStats", "true")).Ready())
+            {
+                var ragnar = game.Session.Join("Ragnar");
+                game.Wait(6);
+                long id = SkaldHost.Session.PlayerId("Ragnar");
+                var tooMany = Enumerable.Range(0, 200).Select(i => (0, 1f)).ToArray();
+                game.Session.From(ragnar, "Skald_Report", Report(id, "Ragnar", tooMany));
+                game.Wait(2.1);
+                Assert.False(Skald.Server.SkaldStore.FindByName("Ragnar").Baselined);
+
+                int chops = (int)PlayerStatType.TreeChops;
+                game.Session.From(ragnar, "Skald_Report", Report(id, "Ragnar", (-1, 5f), (999, 5f), ((int)PlayerStatType.Jumps, float.NaN), (chops, 150f)));
+                game.Wait(1);
+                var rec = Skald.Server.SkaldStore.FindByName("Ragnar");
+                Assert.Equal(new[] { chops }, rec.Totals.Keys);
+                // Counting the whole lifetime, 150 trees felled before this server still count.
+                Assert.True(game.Saw("[banner] Ragnar earned \"Woodcutter\""));
+            }
+        }
     }
 }
