@@ -17,7 +17,7 @@ namespace Skald.Client
 
         public static void Tick(float dt)
         {
-            if (SkaldConfig.PanelKey.Value.IsDown() && Player.m_localPlayer != null) SkaldWindow.Toggle();
+            if (SkaldConfig.PanelKey.Value.IsDown()) SkaldWindow.Toggle();
             if (_refreshIn >= 0f)
             {
                 _refreshIn -= dt;

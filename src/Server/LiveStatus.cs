@@ -70,6 +70,8 @@ namespace Skald.Server
             fields.Add(Boards.Field("Up since", "<t:" + _started + ":R>", true));
             if (Watchdog.LastProcessMb > 0) fields.Add(Boards.Field("Memory", Watchdog.LastProcessMb.ToString("N0", CultureInfo.InvariantCulture) + " MB", true));
             if (Watchdog.LastZdos > 0) fields.Add(Boards.Field("World objects", WorldCensus.N(Watchdog.LastZdos), true));
+            string made = WorldCensus.Summary(3);
+            if (made != null) fields.Add(Boards.Field("The world is mostly", made, false));
             embed.Set("fields", fields);
             embed.Set("footer", Boards.Footer("updated every " + SkaldConfig.LiveStatusIntervalSeconds.Value + " s"));
             return Boards.Wrap(embed);

@@ -28,8 +28,7 @@ namespace Skald.Server
         {
             string key = sender + ":" + bucket;
             float now = Time.realtimeSinceStartup;
-            float tokens = size;
-            float last;
+            float tokens, last;
             if (Tokens.TryGetValue(key, out tokens) && Last.TryGetValue(key, out last))
                 tokens = Mathf.Min(size, tokens + (now - last) * perSecond);
             else tokens = size;
