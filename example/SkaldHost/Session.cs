@@ -142,6 +142,7 @@ namespace SkaldHost
         {
             var go = new GameObject(name, components);
             ZNetScene.instance.m_prefabs.Add(go);
+            _objects.Add(go);
             return go;
         }
 
