@@ -77,7 +77,8 @@ public class SkaldPlugin : BaseUnityPlugin
         catch (Exception) { return "unknown"; }
     }
 
-    private void Update() => SkaldRuntime.Tick(Time.deltaTime);
+    // A disabled Skald (Awake returned before patching) must not start its halves either.
+    private void Update() { if (_harmony != null) SkaldRuntime.Tick(Time.deltaTime); }
 
     private void OnDestroy()
     {

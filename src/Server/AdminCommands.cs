@@ -134,10 +134,10 @@ namespace Skald.Server
             return new List<string>
             {
                 "!announce list - what is set up",
-                "!announce on <id> / off <id> - switch one on or off",
-                "!announce test <id> - say it to yourself now",
-                "!announce remove <id> - delete one",
-                "!announce add id=<id> when=\"...\" to=\"...\" line=\"...\" [line=\"...\"] [seconds=8] [delay=2m]",
+                "!announce on [id] / off [id] - switch one on or off",
+                "!announce test [id] - say it to yourself now",
+                "!announce remove [id] - delete one",
+                "!announce add id=[id] when=\"...\" to=\"...\" line=\"...\" [line=\"...\"] [seconds=8] [delay=2m]",
                 "!announce reload - reread announcements.json",
             };
         }

@@ -63,19 +63,18 @@ namespace Skald.Server
             _clock += dt;
 
             // The dirty flag is cleared only when a post goes out; a change that arrives while the
-            // board is disabled or still inside its gap keeps it dirty for a later tick.
+            // board is disabled, still inside its gap, or still waiting on its previous send keeps
+            // it dirty for a later tick.
             if (_deathsDirty && SkaldConfig.DeathLog.Value && Ready(_deathsSent))
             {
-                _deathsDirty = false;
                 _deathsSent = _clock;
-                Send("deaths", SkaldConfig.DeathLogWebhookUrl.Value, DeathLog());
+                _deathsDirty = !Send("deaths", SkaldConfig.DeathLogWebhookUrl.Value, DeathLog());
             }
 
             if (_worldDirty && SkaldConfig.WorldReport.Value && Ready(_worldSent))
             {
-                _worldDirty = false;
                 _worldSent = _clock;
-                Send("world", SkaldConfig.WorldReportWebhookUrl.Value, WorldReport());
+                _worldDirty = !Send("world", SkaldConfig.WorldReportWebhookUrl.Value, WorldReport());
             }
 
             // The standings move on their own (playtime, exploration), so they refresh on a timer
@@ -103,23 +102,24 @@ namespace Skald.Server
 
         /// <summary>
         /// A board without a webhook of its own uses the general one; only https webhooks are used.
+        /// False only when the board's previous send is still in flight and this one was dropped.
         /// </summary>
-        private static void Send(string name, string ownUrl, string json)
+        private static bool Send(string name, string ownUrl, string json)
         {
             var url = string.IsNullOrEmpty(ownUrl) ? SkaldConfig.DiscordWebhookUrl.Value : ownUrl;
             // Anything other than an https URL, the general fallback included, means the board is
             // not posted at all.
             if (string.IsNullOrEmpty(url) || !url.StartsWith("https://", System.StringComparison.OrdinalIgnoreCase))
             {
-                return;
+                return true;
             }
             // A board builder returns null when it has nothing to show yet, such as before the
             // first census; posting is skipped and the send time has already been used.
             if (json == null)
             {
-                return;
+                return true;
             }
-            Pinned.Update(name, url, json);
+            return Pinned.Update(name, url, json);
         }
 
         // --- The boards themselves ---

@@ -341,9 +341,10 @@ namespace Skald.Server
             w.AppendLine("// messages until you fix it. It never overwrites this file.");
 
             // Built in the same shape Parse reads, so the written file loads back as the built-in
-            // lines.
+            // lines. It holds every one of them, so it says "replace": with "add" each would be
+            // there twice, and a line deleted here would still be said.
             JsonValue root = JsonValue.NewObject();
-            root.Set("mode", JsonValue.Of("add"));
+            root.Set("mode", JsonValue.Of("replace"));
 
             JsonValue deaths = JsonValue.NewObject();
             deaths.Set("fallback", Array(DeathMessages.DefaultsFallback()));

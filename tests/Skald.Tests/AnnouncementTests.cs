@@ -128,6 +128,9 @@ namespace Skald.Tests
                 game.Wait(1.1);
                 Assert.Null(Skald.Server.Announcements.Find("ravens"));
                 Assert.True(game.Saw("Reread announcements.json: 14 announcements."));
+                game.Session.Chat("!announce help");
+                game.Wait(1.1);
+                Assert.True(game.Saw("[chat] Skald: !announce on [id] / off [id] - switch one on or off"));
             }
         }
 

@@ -241,6 +241,9 @@ namespace Skald.Tests
                 var written = Skald.Server.MessagesFile.Parse(File.ReadAllText(file), new List<string>());
                 Assert.Equal(Skald.Server.DeathMessages.DefaultsByCause().Count, written.ByCause.Count);
                 Assert.Equal(Skald.Server.Streaks.DefaultsLines(), written.Streaks);
+                game.Session.Chat("!skald reload");
+                game.Wait(1.1);
+                Assert.Equal(BuiltInCount(), Skald.Server.DeathMessages.AllLines().Count);
 
                 File.WriteAllText(file, @"{ ""mode"": ""replace"",
                   ""deaths"": { ""byCause"": { ""fall"": [""{player} met the ground."", 5], ""Gravity"": [""x""] } } }");
@@ -265,10 +268,12 @@ namespace Skald.Tests
                 game.Wait(1.1);
                 Assert.True(game.Saw("using the built-in messages for this session. The file has not been changed."));
                 Assert.Equal("{ \"mode\": ", File.ReadAllText(file));
-                Assert.Equal(Skald.Server.DeathMessages.DefaultsByCause().Values.Sum(v => v.Length) + Skald.Server.DeathMessages.DefaultsFallback().Length
-                    + Skald.Server.DeathMessages.DefaultsByKiller().Values.Sum(v => v.Length), Skald.Server.DeathMessages.AllLines().Count);
+                Assert.Equal(BuiltInCount(), Skald.Server.DeathMessages.AllLines().Count);
             }
         }
+
+        private static int BuiltInCount() => Skald.Server.DeathMessages.DefaultsByCause().Values.Sum(v => v.Length)
+            + Skald.Server.DeathMessages.DefaultsFallback().Length + Skald.Server.DeathMessages.DefaultsByKiller().Values.Sum(v => v.Length);
 
         [Fact]
         public void An_empty_list_with_replace_silences_that_section()

@@ -30,10 +30,12 @@ namespace Skald.Tests
             int port = Interlocked.Increment(ref _port);
             _base = "https://127.0.0.1:" + port + "/api/webhooks/";
             _app = _discord.Build(port);
-            // Webhooks under "down" answer 503 every time, and under "flaky" the first time only.
+            // Webhooks under "down" answer 503 every time, and under "flaky" the first time only;
+            // under "slow" each answer takes four seconds.
             _app.Use(async (context, next) =>
             {
                 string path = context.Request.Path.Value ?? "";
+                if (path.Contains("/slow")) await System.Threading.Tasks.Task.Delay(4000);
                 if (path.Contains("/down") || path.Contains("/flaky") && Interlocked.Increment(ref _failures) == 1)
                 {
                     context.Response.StatusCode = 503;
@@ -214,7 +216,8 @@ namespace Skald.Tests
         public void J21_standing_messages_are_edited_in_place_reposted_when_deleted_and_kept_across_restarts()
         {
             var settings = TestGame.Quick("Discord.WebhookUrl", _base + "8/standing", "Discord.LiveStatusIntervalSeconds", "30",
-                "Discord.DeathLog", "true", "Discord.Leaderboard", "true", "Discord.LeaderboardIntervalMinutes", "1", "Discord.WorldReport", "true");
+                "Discord.DeathLog", "true", "Discord.Leaderboard", "true", "Discord.LeaderboardIntervalMinutes", "1", "Discord.WorldReport", "true",
+                "Discord.DeathLogWebhookUrl", _base + "10/slow");
             using (var game = new TestGame(settings).Ready())
             {
                 Assert.True(Until(game, () => Took.Any(t => t.StartsWith("POST") && Titles(t) == "Midgard - online")));
@@ -222,7 +225,12 @@ namespace Skald.Tests
                 game.Wait(31);
                 Assert.True(Until(game, () => Took.Any(t => t.StartsWith("PATCH " + status))));
 
+                // A death while the board's first post is still on its way is in a later edit.
                 game.Session.Die(HitData.HitType.Fall);
+                game.Wait(11);
+                game.Session.Die(HitData.HitType.Fall);
+                game.Wait(5);
+                Assert.True(Until(game, () => Took.Any(t => t.StartsWith("PATCH") && t.Contains("2 recorded in total"))));
                 Assert.True(Until(game, () => Took.Any(t => t.StartsWith("POST") && Titles(t) == "Deaths")));
                 Assert.True(Until(game, () => Took.Any(t => t.StartsWith("POST") && Titles(t) == "Standings")));
                 game.Wait(30);

@@ -30,6 +30,9 @@ namespace Skald.Tests
             {
                 Assert.True(game.Saw("Skald is disabled in config; not patching."));
                 Assert.Empty(Patched());
+                game.Session.Join("Ragnar");
+                game.Ready();
+                Assert.False(game.Saw("Skald_Ack") || Directory.Exists(game.SkaldConfigDir));
             }
         }
 
