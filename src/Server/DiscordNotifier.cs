@@ -335,7 +335,7 @@ namespace Skald.Server
             return sb.ToString();
         }
 
-        private static string Escape(string s)
+        internal static string Escape(string s)
         {
             if (string.IsNullOrEmpty(s))
                 return "";

@@ -38,7 +38,6 @@ namespace Skald.Server
             foreach (var p in players)
             {
                 p.RecapPlaytimeSeconds = p.PlaytimeSeconds;
-                p.RecapDeathCount = p.DeathCount;
             }
         }
 

@@ -39,7 +39,6 @@ namespace Skald.Server
 
         // Where the last weekly recap left this player, so the next one counts only the week.
         public double RecapPlaytimeSeconds;
-        public int RecapDeathCount;
 
         /// <summary>Progress on a stat on this server: since the baseline, or the whole lifetime when the admin asked for that.</summary>
         public double Progress(PlayerStatType stat)

@@ -174,7 +174,6 @@ namespace Skald.Server
                 o.Set("streak", JsonValue.Of(p.StreakWorldSeconds));
                 o.Set("bestStreak", JsonValue.Of(p.BestStreakWorldSeconds));
                 o.Set("recapPlaytime", JsonValue.Of(p.RecapPlaytimeSeconds));
-                o.Set("recapDeaths", JsonValue.Of(p.RecapDeathCount));
                 players.Add(o);
             }
             root.Set("players", players);
@@ -228,7 +227,6 @@ namespace Skald.Server
                     StreakWorldSeconds = o.GetNumber("streak"),
                     BestStreakWorldSeconds = o.GetNumber("bestStreak"),
                     RecapPlaytimeSeconds = o.GetNumber("recapPlaytime"),
-                    RecapDeathCount = (int)o.GetNumber("recapDeaths"),
                 };
                 if (p.PlayerId != 0) Players[p.PlayerId] = p;
             }

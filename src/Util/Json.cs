@@ -177,26 +177,8 @@ internal static class Json
             : d.ToString("R", CultureInfo.InvariantCulture);
     }
 
-    private static void Quote(StringBuilder sb, string s)
-    {
-        sb.Append('"');
-        foreach (char c in s ?? "")
-        {
-            switch (c)
-            {
-                case '"': sb.Append("\\\""); break;
-                case '\\': sb.Append("\\\\"); break;
-                case '\n': sb.Append("\\n"); break;
-                case '\r': sb.Append("\\r"); break;
-                case '\t': sb.Append("\\t"); break;
-                default:
-                    if (c < 0x20) sb.Append("\\u").Append(((int)c).ToString("x4"));
-                    else sb.Append(c);
-                    break;
-            }
-        }
-        sb.Append('"');
-    }
+    // The escape table is DiscordNotifier's, so files and payloads escape alike.
+    private static void Quote(StringBuilder sb, string s) => sb.Append('"').Append(Skald.Server.DiscordNotifier.Escape(s)).Append('"');
 
     private sealed class Reader
     {

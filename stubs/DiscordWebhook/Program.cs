@@ -39,9 +39,6 @@ namespace DiscordWebhook
             Certificate = MakeCertificate();
         }
 
-        public JsonObject Message(string id) => _messages.TryGetValue(id, out var m) ? m : null;
-        public IReadOnlyCollection<JsonObject> Messages => (IReadOnlyCollection<JsonObject>)_messages.Values;
-
         /// <summary>Removes a message, as deleting it in Discord does.</summary>
         public bool Delete(string id) => _messages.TryRemove(id, out _);
 

@@ -17,8 +17,6 @@ public class Chat : MonoBehaviour
     // How long the chat window stays up; read by name by the plugin.
     private float m_hideTimer = 10f;
 
-    public float HideTimer => m_hideTimer;
-
     public void AddString(string text) => LineAdded?.Invoke(text);
 
     /// <summary>What the local player typed, said in public chat under their name.</summary>
@@ -32,7 +30,7 @@ public class Chat : MonoBehaviour
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center }
 
     public static MessageHud instance;
     /// <summary>Each message put up through ShowMessage.</summary>

@@ -26,7 +26,7 @@ public static class StringExtensionMethods
 
 public static class FileHelpers
 {
-    public enum FileSource { Local, Cloud }
+    public enum FileSource { Local }
 }
 
 public static class Utils
@@ -115,7 +115,6 @@ public class ZNet
     public List<ZNetPeer> GetConnectedPeers() => _peers.Where(p => p.IsReady()).ToList();
     public int GetPeerConnections() => GetConnectedPeers().Count;
     public ZNetPeer GetPeer(long uid) => _peers.FirstOrDefault(p => p.m_uid == uid);
-    public ZNetPeer GetPeerByPlayerName(string name) => _peers.FirstOrDefault(p => string.Equals(p.m_playerName, name, StringComparison.OrdinalIgnoreCase));
     /// <summary>On a client, the one peer it is connected to is the server.</summary>
     public ZNetPeer GetServerPeer() => _server ? null : _peers.FirstOrDefault();
 

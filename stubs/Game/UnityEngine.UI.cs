@@ -36,12 +36,11 @@ namespace UnityEngine.UI
 
     public class Selectable : Behaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint }
 
         public Transition transition { get; set; } = Transition.ColorTint;
         public Graphic targetGraphic { get; set; }
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
-        public bool interactable { get; set; } = true;
     }
 
     public sealed class Button : Selectable
@@ -50,7 +49,6 @@ namespace UnityEngine.UI
         {
             private readonly List<Action> _listeners = new List<Action>();
             public void AddListener(Action call) => _listeners.Add(call);
-            public void RemoveAllListeners() => _listeners.Clear();
             public void Invoke() { foreach (var l in _listeners.ToArray()) l(); }
         }
 
@@ -59,7 +57,7 @@ namespace UnityEngine.UI
 
     public sealed class Scrollbar : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public enum Direction { BottomToTop }
 
         public RectTransform handleRect { get; set; }
         public Direction direction { get; set; }
@@ -67,8 +65,8 @@ namespace UnityEngine.UI
 
     public sealed class ScrollRect : Behaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+        public enum MovementType { Elastic, Clamped }
+        public enum ScrollbarVisibility { Permanent, AutoHide }
 
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
@@ -88,7 +86,6 @@ namespace UnityEngine.UI
         public float preferredWidth { get; set; } = -1;
         public float preferredHeight { get; set; } = -1;
         public float flexibleWidth { get; set; } = -1;
-        public float flexibleHeight { get; set; } = -1;
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : Behaviour
@@ -107,9 +104,8 @@ namespace UnityEngine.UI
 
     public sealed class ContentSizeFitter : Behaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { PreferredSize }
 
-        public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
 
@@ -129,9 +125,9 @@ namespace UnityEngine.UI
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft = 257, Left = 4097, Center = 4098, MidlineLeft = 4097 | 8192 }
-    public enum TextWrappingModes { NoWrap = 0, Normal = 1 }
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1 }
+    public enum TextAlignmentOptions { TopLeft, Left, Center }
+    public enum TextWrappingModes { NoWrap, Normal }
+    public enum TextOverflowModes { Ellipsis }
 
     public sealed class TMP_FontAsset : UnityEngine.Object { }
 
