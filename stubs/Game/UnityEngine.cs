@@ -354,9 +354,9 @@ namespace UnityEngine
         public static int FloorToInt(float v) => (int)Math.Floor(v);
     }
 
+    // Nothing is drawn here, so a texture keeps its size but not its pixels.
     public class Texture2D : Object
     {
-        private readonly Color[] _pixels;
         public int width { get; }
         public int height { get; }
         public FilterMode filterMode { get; set; }
@@ -366,10 +366,9 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            _pixels = new Color[width * height];
         }
 
-        public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
+        public void SetPixel(int x, int y, Color color) { }
         public void Apply() { }
     }
 
