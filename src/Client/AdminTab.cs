@@ -85,7 +85,7 @@ namespace Skald.Client
             }
             if (CanDelay())
             {
-                Picker(content, font, "Delay", Labels(Delays), delegate { return _delay; }, delegate(int i) { _delay = i; });
+                Picker(content, font, "Delay", Labels(Delays), delegate { return _delay; }, delegate(int i) { _delay = i; SkaldWindow.Redraw(); });
                 // Index 0 is "Server default" and sends no delay at all, which is why only that
                 // choice gets the explanation.
                 if (_delay == 0)
@@ -133,17 +133,19 @@ namespace Skald.Client
                     Toast("Give it at least one time, like 03:00.");
                     return;
                 }
-                // Double quotes are stripped from the times and swapped for single quotes in each
-                // line, since both sit inside quoted values in the command. The name is sent
-                // unquoted, so a space in it splits the argument.
-                Send("!announce add id=" + _id.Trim()
+                // Double quotes are stripped from the name and the times and swapped for single
+                // quotes in each line, since all of them sit inside quoted values in the command.
+                if (!Send("!announce add id=\"" + _id.Trim().Replace("\"", "") + "\""
                      + " when=\"" + (AtTimes() ? "at " + _times.Trim().Replace("\"", "") : Triggers[_trigger][1]) + "\""
                      + " to=\"" + To() + "\""
                      + (HasBanner() && _duration > 0 ? " seconds=" + Durations[_duration][1] : "")
                      + (CanDelay() && _delay > 0 ? " delay=" + Delays[_delay][1] : "")
-                     + Said(said));
-                // Cleared only after the command has been handed to Send; the picked trigger,
-                // destination and options stay as they were for the next entry.
+                     + Said(said)))
+                {
+                    return;
+                }
+                // Cleared only once the command has gone out; the picked trigger, destination and
+                // options stay as they were for the next entry.
                 Lines.Clear();
                 Lines.Add("");
                 _id = "";
@@ -180,7 +182,7 @@ namespace Skald.Client
 
         // One row per set-up announcement, as the server lists it: state, id, trigger, destination
         // and how many lines it has.
-        private static readonly Regex Row = new Regex(@"^\s*\[(?<state>on|off)\]\s+(?<id>\S+)\s+-\s+(?<when>.+?)\s+->\s+(?<to>.+?)\s+\((?<lines>\d+)", RegexOptions.Compiled);
+        private static readonly Regex Row = new Regex(@"^\s*\[(?<state>on|off)\]\s+(?<id>.+?)\s+-\s+(?<when>.+?)\s+->\s+(?<to>.+?)\s+\((?<lines>\d+)", RegexOptions.Compiled);
 
         // What it needs going in, so an announcement is made once and works. The server checks
         // all of this again, and says so back if something was off; this is just the page not
@@ -437,7 +439,7 @@ namespace Skald.Client
         /// Every change runs through the same place as typing it, so the server is the one that
         /// checks it, and what this page shows afterwards is whatever it kept.
         /// </summary>
-        private static void Send(string command)
+        private static bool Send(string command)
         {
             // ChatCommands.Send returns false when not connected or there is no RPC, so nothing
             // was sent and there is nothing to refresh.
@@ -445,11 +447,12 @@ namespace Skald.Client
             {
                 // Not connected: say so plainly, because nothing else moved.
                 Toast("Skald isn't connected to this server.");
-                return;
+                return false;
             }
             // The short wait gives the server a moment to apply the command before the page asks
             // again.
             PanelClient.Refresh(0.4f);
+            return true;
         }
 
         private static void Toast(string text)

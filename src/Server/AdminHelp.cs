@@ -146,8 +146,10 @@ namespace Skald.Server
                     break;
             }
 
-            // Added after every cause, including Listed, whose own line advises a restart.
-            lines.Add("The server picks up changes to adminlist.txt straight away, no restart needed.");
+            // Added after every cause but Listed: there is nothing to change, and its own line
+            // advises a restart.
+            if (problem != AdminListProblem.Listed)
+                lines.Add("The server picks up changes to adminlist.txt straight away, no restart needed.");
             return lines;
         }
     }

@@ -581,6 +581,8 @@ namespace Skald.Server
                 // file.
                 string id = item.GetString("id", where.Replace(" ", ""));
                 where = "\"" + id + "\"";
+                // As in Add: Find only ever reaches the first of two with one id.
+                if (entries.Exists(e => string.Equals(e.Id, id, StringComparison.OrdinalIgnoreCase))) { errors.Add(where + " is there twice; only the first is loaded."); continue; }
 
                 Entry entry = new Entry
                 {

@@ -95,7 +95,8 @@ namespace Skald.Server
 
             if (ZNet.instance.GetPeer(peerUid) == null)
             {
-                if (SkaldRuntime.HasLocalPlayer)
+                // Only a listen host's own player is no peer; one who has left gets nothing.
+                if (SkaldRuntime.HasLocalPlayer && peerUid == ZNet.GetUID())
                 {
                     // This local fallback always shows for 4 seconds and always echoes to chat,
                     // whatever the banner settings are.

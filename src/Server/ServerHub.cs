@@ -58,6 +58,9 @@ namespace Skald.Server
             _saveTimer = AutoSaveInterval;
             _sampleTimer = SampleInterval;
             _recapTimer = RecapCheckInterval;
+            // A recap still on its way from an earlier session answers into nothing (see CheckRecap).
+            _recapInFlight = false;
+            _recapArrived = 0;
             // -1 marks "no previous sample", so the first sample credits zero world time instead
             // of the whole clock value.
             _lastWorldTime = -1;
@@ -846,8 +849,9 @@ namespace Skald.Server
             // wait count toward next week.
             _recapSentAt = now;
             string message = BuildRecap(world.LastRecap, now, false);
+            // An answer that comes after this world's store was unloaded is not this world's.
             DiscordNotifier.Alert(AlertLevel.Info, "Weekly recap", message,
-                ok => { _recapArrived = ok ? 1 : -1; });
+                ok => { if (world == SkaldStore.World) _recapArrived = ok ? 1 : -1; });
         }
 
         // Advance LastRecap only on confirmed delivery; a failed post is tried again after a gap

@@ -36,7 +36,7 @@ namespace Skald.Tests
                 game.Session.Click("Add");
                 Assert.True(game.Saw("[chat] Skald: Give it a name and something to say."));
                 game.Session.Click("lore");
-                Assert.True(game.Session.Type("ravens"));
+                Assert.True(game.Session.Type("raven watch"));
                 game.Wait(0.2);
                 game.Session.Click("The gods are watching, and they are bored.");
                 game.Session.Type("The ravens are watching.");
@@ -45,24 +45,24 @@ namespace Skald.Tests
                 game.Session.Click("Dawn");
                 game.Session.Click("Chat");
                 game.Session.Click("Chat and Banner");
-                Assert.Contains("[ravens]", game.Session.Window());
+                Assert.Contains("[raven watch]", game.Session.Window());
                 game.Session.Click("Add");
                 game.Wait(1.1);
-                Assert.Contains("on   ravens  dawn -> chat, banner", game.Session.Window());
-                var ravens = Skald.Server.Announcements.Find("ravens");
+                Assert.Contains("on   raven watch  dawn -> chat, banner", game.Session.Window());
+                var ravens = Skald.Server.Announcements.Find("raven watch");
                 Assert.Equal(new[] { "The ravens are watching." }, ravens.Lines);
 
                 // Its row turns it off, tests it and removes it, through the same commands as chat.
                 game.Session.Click("Turn off", 2);
                 game.Wait(1.1);
-                Assert.Contains("off  ravens  dawn -> chat, banner", game.Session.Window());
+                Assert.Contains("off  raven watch  dawn -> chat, banner", game.Session.Window());
                 game.Session.Click("Test", 15);
                 game.Wait(1.1);
                 Assert.True(game.Saw("[banner] The ravens are watching."));
                 game.Session.Click("Remove", 15);
                 game.Wait(1.1);
-                Assert.Null(Skald.Server.Announcements.Find("ravens"));
-                Assert.DoesNotContain(game.Session.Window(), l => l.Contains("ravens"));
+                Assert.Null(Skald.Server.Announcements.Find("raven watch"));
+                Assert.DoesNotContain(game.Session.Window(), l => l.Contains("raven watch"));
             }
         }
 
