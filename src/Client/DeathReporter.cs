@@ -13,7 +13,7 @@ namespace Skald.Client
     internal static class DeathReporter
     {
         // Character keeps its last hit as a private field with no public accessor.
-        private static readonly AccessTools.FieldRef<Character, HitData> LastHit = AccessTools.FieldRefAccess<Character, HitData>("m_lastHit");
+        internal static readonly AccessTools.FieldRef<Character, HitData> LastHit = AccessTools.FieldRefAccess<Character, HitData>("m_lastHit");
 
         private static void Prefix(Player __instance)
         {

@@ -8,8 +8,6 @@ namespace Skald.Client
     [HarmonyPatch(typeof(Character), "OnDeath")]
     internal static class KillReporter
     {
-        private static readonly AccessTools.FieldRef<Character, HitData> LastHit = AccessTools.FieldRefAccess<Character, HitData>("m_lastHit");
-
         private static void Prefix(Character __instance)
         {
             try
@@ -18,7 +16,7 @@ namespace Skald.Client
                 if (__instance == null || __instance is Player) return;
                 Player me = Player.m_localPlayer;
                 if (me == null || !ClientReporter.Acked || ZRoutedRpc.instance == null) return;
-                HitData hit = LastHit(__instance);
+                HitData hit = DeathReporter.LastHit(__instance);
                 if (hit == null || hit.m_attacker == ZDOID.None || hit.m_attacker != me.GetZDOID()) return;
 
                 // The same layout the server's kill handler reads: version, name token, display name.
