@@ -40,10 +40,10 @@ namespace Skald.Client
                     since = ai.GetTimeSinceSpawned().TotalSeconds;
                 }
                 Vector3 at = __instance.transform.position;
-                // The field order is the wire format: the leading number, then the internal name,
+                // The field order is the wire format: the protocol version, then the internal name,
                 // display name, seconds alive, x, y and z. The reader has to match it.
                 ZPackage package = new ZPackage();
-                package.Write(3);
+                package.Write(Net.Protocol.Version);
                 package.Write(__instance.m_name ?? "");
                 // The creature's display name, so a boss shows as "Eikthyr" rather than its
                 // translation key.
@@ -52,7 +52,7 @@ namespace Skald.Client
                 package.Write(at.x);
                 package.Write(at.y);
                 package.Write(at.z);
-                ZRoutedRpc.instance.InvokeRoutedRPC("Skald_BossDown", package);
+                ZRoutedRpc.instance.InvokeRoutedRPC(Net.Protocol.RpcBossDown, package);
             }
             catch (Exception e)
             {

@@ -31,14 +31,14 @@ namespace Skald.Client
             // Trimmed and capped at 1500 characters, so an oversized line is cut short rather than
             // refused.
             string command = text.Trim();
-            if (command.Length > 1500)
+            if (command.Length > Protocol.MaxCommand)
             {
-                command = command.Substring(0, 1500);
+                command = command.Substring(0, Protocol.MaxCommand);
             }
             ZPackage package = new ZPackage();
-            package.Write(3);
+            package.Write(Protocol.Version);
             package.Write(command);
-            ZRoutedRpc.instance.InvokeRoutedRPC("Skald_Command", package);
+            ZRoutedRpc.instance.InvokeRoutedRPC(Protocol.RpcCommand, package);
             return true;
         }
 

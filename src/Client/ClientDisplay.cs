@@ -33,10 +33,9 @@ namespace Skald.Client
             {
                 if (!Net.SenderGuard.FromServer(sender)) return;
                 // Any other message version is ignored.
-                const int messageVersion = 3;
                 // The version is read before anything else, so a packet of another layout is
                 // dropped before its fields are misread.
-                if (pkg.ReadInt() != messageVersion) return;
+                if (pkg.ReadInt() != Net.Protocol.Version) return;
                 int style = pkg.ReadInt();
                 string label = pkg.ReadString();
                 string primary = pkg.ReadString();

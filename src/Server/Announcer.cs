@@ -154,9 +154,9 @@ namespace Skald.Server
             }
 
             var pkg = new ZPackage();
-            // The 3 is the format version the receiving client checks first; the order of the
+            // The protocol version is what the receiving client checks first; the order of the
             // fields below must match what it reads.
-            pkg.Write(3);
+            pkg.Write(Protocol.Version);
             pkg.Write((int)style);
             pkg.Write(Label());
             // Null strings go out as empty, because the package needs a value in every slot to
@@ -168,7 +168,7 @@ namespace Skald.Server
             pkg.Write(BannerSeconds(seconds));
             pkg.Write(BannersInChat(inChat));
 
-            rpc.InvokeRoutedRPC(peerUid, "Skald_Show", new object[] { pkg });
+            rpc.InvokeRoutedRPC(peerUid, Protocol.RpcShow, pkg);
         }
 
         /// <summary>What the banner stays for: the caller's own time when it gave one, capped.</summary>

@@ -54,10 +54,10 @@ namespace Skald.Server
 
             try
             {
-                // Anything but version 3 is a report this server can't read, so it is dropped
+                // Anything but the protocol version is a report this server can't read, so it is dropped
                 // rather than half-parsed; the field order below must match what the client
                 // writes.
-                if (pkg.ReadInt() != 3)
+                if (pkg.ReadInt() != Net.Protocol.Version)
                 {
                     return;
                 }

@@ -24,15 +24,15 @@ namespace Skald.Server
             string body;
             try
             {
-                // Anything other than 3 in the leading int is dropped without a reply or a log
+                // Anything other than the protocol version in the leading int is dropped without a reply or a log
                 // line; only read failures are logged.
-                if (pkg.ReadInt() != 3)
+                if (pkg.ReadInt() != Net.Protocol.Version)
                 {
                     return;
                 }
                 // Cleaned and capped at 1500 before it is logged, matched against "!recap" or
                 // parsed.
-                body = SafeText.Clean(pkg.ReadString(), 1500);
+                body = SafeText.Clean(pkg.ReadString(), Net.Protocol.MaxCommand);
             }
             catch (Exception ex)
             {

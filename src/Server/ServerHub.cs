@@ -471,15 +471,15 @@ namespace Skald.Server
             if (!Throttle.Allow(sender, "panel", 0.5f)) return;
             try
             {
-                // The leading 3 is the protocol number; any other version is dropped without a
+                // The leading int is the protocol version; any other version is dropped without a
                 // reply.
-                if (pkg.ReadInt() != 3) return;
+                if (pkg.ReadInt() != Net.Protocol.Version) return;
                 var sections = Panel.Build(RecordForSender(sender), DayLength(), IsAdminSender(sender));
                 var reply = new ZPackage();
-                reply.Write(3);
+                reply.Write(Net.Protocol.Version);
                 reply.Write(sections.Count);
                 foreach (var s in sections) { reply.Write(s.Topic); reply.Write(s.Body); }
-                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "Skald_PanelData", reply);
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, Net.Protocol.RpcPanelData, reply);
             }
             catch (Exception e) { SkaldPlugin.Log.LogError("Could not build the Skald panel: " + e.Message); }
         }
@@ -512,18 +512,18 @@ namespace Skald.Server
                 var name = SafeText.Clean(pkg.ReadString(), 40);
                 // The version check comes after the whole hello has been read, so the rejection
                 // log can name the sender.
-                if (protocol != 3)
+                if (protocol != Net.Protocol.Version)
                 {
                     SkaldPlugin.Log.LogWarning("Rejecting Skald handshake from " + name + ": protocol v" +
-                        protocol + ", server speaks v3" +
+                        protocol + ", server speaks v" + Net.Protocol.Version +
                         ". They need the same Skald version as the server.");
                     return;
                 }
                 // Marked only after the protocol matches; a mismatched client gets no ack.
                 Announcer.MarkModded(sender);
                 var ack = new ZPackage();
-                ack.Write(3);
-                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "Skald_Ack", ack);
+                ack.Write(Net.Protocol.Version);
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, Net.Protocol.RpcAck, ack);
                 SkaldPlugin.Log.LogInfo("Skald handshake with " + name + " (mod " + version + ").");
             }
             catch (Exception e) { SkaldPlugin.Log.LogError("Bad Skald hello: " + e.Message); }
@@ -537,7 +537,7 @@ namespace Skald.Server
             if (!Throttle.Allow(sender, "report", 2f)) return;
             try
             {
-                if (pkg.ReadInt() != 3) return;
+                if (pkg.ReadInt() != Net.Protocol.Version) return;
                 var claimedId = pkg.ReadLong();
                 var name = pkg.ReadString();
                 int n = pkg.ReadInt();
@@ -605,7 +605,7 @@ namespace Skald.Server
             if (!Throttle.Allow(sender, "death", 10f)) return;
             try
             {
-                if (pkg.ReadInt() != 3) return;
+                if (pkg.ReadInt() != Net.Protocol.Version) return;
                 int hitType = pkg.ReadInt();
                 var killerName = SafeText.Clean(pkg.ReadString(), 40);
                 var killerKey = SafeText.Clean(pkg.ReadString(), 60);
@@ -700,7 +700,7 @@ namespace Skald.Server
             if (!Throttle.Burst(sender, "kill", 20, 4)) return;
             try
             {
-                if (pkg.ReadInt() != 3) return;
+                if (pkg.ReadInt() != Net.Protocol.Version) return;
                 var gameName = SafeText.Clean(pkg.ReadString(), 60);
                 var name = SafeText.Clean(pkg.ReadString(), 40);
 
