@@ -53,7 +53,7 @@ namespace Skald.Client
             // all.
             if (Lines.Count < MaxVariants)
             {
-                RectTransform more = Row3(content);
+                RectTransform more = AddRow(content);
                 Indent(more);
                 Button(more, font, "+ Add a variant", Gold, delegate { Lines.Add(""); SkaldWindow.Redraw(); });
                 SkaldWindow.Label(more, font, "one is picked at random each time", 15, Dim, TextAlignmentOptions.Left);
@@ -108,7 +108,7 @@ namespace Skald.Client
                 Text(content, font, "  " + WhyNotPrivate(), Dim, 15);
             }
 
-            RectTransform go = Row3(content);
+            RectTransform go = AddRow(content);
             Button(go, font, "Add", Gold, delegate
             {
                 // Blank and whitespace-only variants are dropped and the rest trimmed, so a spare
@@ -195,7 +195,7 @@ namespace Skald.Client
         /// </summary>
         private static string[][] BuildTriggers()
         {
-            List<string[]> clock = new List<string[]>(new string[][]
+            List<string[]> triggers = new List<string[]>(new string[][]
             {
                 new[] { "Every 30 minutes", "every 30m" },
                 new[] { "Every hour", "every 1h" },
@@ -211,17 +211,17 @@ namespace Skald.Client
             };
             foreach (string[] biome in biomes)
             {
-                clock.Add(new[] { "Enters " + biome[0], "biome:" + biome[1] });
+                triggers.Add(new[] { "Enters " + biome[0], "biome:" + biome[1] });
             }
             foreach (string[] biome in biomes)
             {
-                clock.Add(new[] { "First time ever in " + biome[0], "firstbiome:" + biome[1] });
+                triggers.Add(new[] { "First time ever in " + biome[0], "firstbiome:" + biome[1] });
             }
-            clock.Add(new[] { "A player dies", "death" });
-            clock.Add(new[] { "A boss dies", "boss" });
-            clock.Add(new[] { "A raid begins", "raid" });
-            clock.Add(new[] { "An achievement is earned", "achievement" });
-            return clock.ToArray();
+            triggers.Add(new[] { "A player dies", "death" });
+            triggers.Add(new[] { "A boss dies", "boss" });
+            triggers.Add(new[] { "A raid begins", "raid" });
+            triggers.Add(new[] { "An achievement is earned", "achievement" });
+            return triggers.ToArray();
         }
 
         // Dropdown rows are named and offered in pairs: the words an administrator sees, and what
@@ -366,7 +366,7 @@ namespace Skald.Client
         private static void Checkbox(RectTransform content, TMP_FontAsset font, string caption,
                                      Func<bool> get, Action<bool> set)
         {
-            RectTransform row = Row3(content);
+            RectTransform row = AddRow(content);
             Indent(row);
 
             GameObject box = new GameObject("Checkbox", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(HorizontalLayoutGroup));
@@ -413,7 +413,7 @@ namespace Skald.Client
 
         private static void Existing(RectTransform content, TMP_FontAsset font, string id, string when, string to, bool on, int lines)
         {
-            RectTransform row = Row3(content);
+            RectTransform row = AddRow(content);
             // The id, trigger and destination go into rich text as the server sent them, so any
             // markup inside them renders too.
             TextMeshProUGUI text = SkaldWindow.Label(row, font,
@@ -484,7 +484,7 @@ namespace Skald.Client
         /// A row laid out left to right: the caption takes the width the word needs and the rest
         /// is the button or field, rather than every caption being cut down by an equal split.
         /// </summary>
-        private static RectTransform Row3(RectTransform content)
+        private static RectTransform AddRow(RectTransform content)
         {
             GameObject row = new GameObject("Row", typeof(RectTransform), typeof(LayoutElement), typeof(HorizontalLayoutGroup));
             row.transform.SetParent(content, false);
@@ -510,7 +510,7 @@ namespace Skald.Client
         private static RectTransform Entry(RectTransform content, TMP_FontAsset font, string caption, string value,
                                            string placeholder, string topic, Action<string> keep)
         {
-            RectTransform row = Row3(content);
+            RectTransform row = AddRow(content);
             TextMeshProUGUI label = SkaldWindow.Label(row, font, caption, 17, Dim, TextAlignmentOptions.Left);
             label.gameObject.AddComponent<LayoutElement>().preferredWidth = 70f;
 
@@ -557,7 +557,7 @@ namespace Skald.Client
         private static void Picker(RectTransform content, TMP_FontAsset font, string caption,
                                    string[] options, Func<int> get, Action<int> set)
         {
-            RectTransform row = Row3(content);
+            RectTransform row = AddRow(content);
             TextMeshProUGUI label = SkaldWindow.Label(row, font, caption, 17, Dim, TextAlignmentOptions.Left);
             label.gameObject.AddComponent<LayoutElement>().preferredWidth = 70f;
             Dropdown.Create(row, font, options, get, set, 280f);
