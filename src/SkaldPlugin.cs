@@ -70,8 +70,8 @@ public class SkaldPlugin : BaseUnityPlugin
     {
         try
         {
-            foreach (var att in typeof(SkaldPlugin).Assembly.GetCustomAttributes(typeof(AssemblyMetadataAttribute), false))
-                if (((AssemblyMetadataAttribute)att).Key == "BuildTime") return ((AssemblyMetadataAttribute)att).Value;
+            foreach (AssemblyMetadataAttribute att in typeof(SkaldPlugin).Assembly.GetCustomAttributes(typeof(AssemblyMetadataAttribute), false))
+                if (att.Key == "BuildTime") return att.Value;
             return "unknown";
         }
         catch (Exception) { return "unknown"; }

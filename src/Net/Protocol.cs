@@ -185,7 +185,7 @@ namespace Skald.Net
 
         // Forgets the warnings for ids that are no longer connected, so someone who comes
         // back and tries again is warned about again.
-        public static void Forget(System.Collections.Generic.ICollection<long> connected)
+        public static void Forget(ICollection<long> connected)
         {
             if (Warned.Count == 0)
             {

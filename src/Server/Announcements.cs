@@ -458,7 +458,7 @@ namespace Skald.Server
             // Only values that differ from their defaults are written back, so a saved file stays
             // as short as the admin's own. minGap and delay are written as text with units so that
             // Seconds reads them back.
-            if (entry.RequirePlayers != 1) value.Set("requirePlayers", JsonValue.Of((double)entry.RequirePlayers));
+            if (entry.RequirePlayers != 1) value.Set("requirePlayers", JsonValue.Of(entry.RequirePlayers));
             if (entry.MinGapSeconds > 0) value.Set("minGap", JsonValue.Of(entry.MinGapSeconds + "s"));
             if (entry.BannerSeconds > 0) value.Set("seconds", JsonValue.Of(entry.BannerSeconds));
             if (entry.DelaySeconds >= 0) value.Set("delay", JsonValue.Of(AdminCommands.Time(entry.DelaySeconds)));

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Skald.Client;
 using Skald.Net;
 using UnityEngine;
@@ -14,7 +15,7 @@ namespace Skald.Server
     internal static class Announcer
     {
         /// <summary>Peers we've heard from over our own RPC. The only ones worth sending notices to.</summary>
-        private static readonly System.Collections.Generic.HashSet<long> ModdedPeers = new System.Collections.Generic.HashSet<long>();
+        private static readonly HashSet<long> ModdedPeers = new HashSet<long>();
 
         public static void MarkModded(long peerUid)
         {
@@ -23,7 +24,7 @@ namespace Skald.Server
             ModdedPeers.Add(peerUid);
         }
 
-        public static void Retain(System.Collections.Generic.HashSet<long> connected)
+        public static void Retain(HashSet<long> connected)
         {
             // Peers who have disconnected are dropped, so a later peer that reuses the id must
             // make itself known again.
@@ -100,7 +101,7 @@ namespace Skald.Server
                 {
                     // This local fallback always shows for 4 seconds and always echoes to chat,
                     // whatever the banner settings are.
-                    ClientDisplay.Show(ShowStyle.Private, Label(), text, null, 4f, true);
+                    ClientDisplay.Show(ShowStyle.Private, Label(), text, null, ClientDisplay.DefaultSeconds, true);
                 }
                 return;
             }

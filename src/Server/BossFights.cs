@@ -21,8 +21,8 @@ namespace Skald.Server
         /// A fight that needed telling twice (one message per connected player, or a retry) is one
         /// fight, and announcing it four times is the sort of thing that gets Skald muted.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, long> RecentlyReported =
-            new System.Collections.Generic.Dictionary<string, long>();
+        private static readonly Dictionary<string, long> RecentlyReported =
+            new Dictionary<string, long>();
 
         /// <summary>Anything outside this is a field being misread, and a "fight" that long would sweep up every death on the server.</summary>
         private const double MaxFightSeconds = 2 * 60 * 60;
@@ -108,7 +108,7 @@ namespace Skald.Server
             }
         }
 
-        public static string Describe(string boss, double seconds, System.Collections.Generic.List<string> dead)
+        public static string Describe(string boss, double seconds, List<string> dead)
         {
             var time = seconds > 0 ? boss + " fell after a " + Duration(seconds) + " fight." : boss + " has fallen.";
             if (dead.Count == 0)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Skald.Util;
@@ -63,7 +64,7 @@ namespace Skald.Server
 
             var names = ZNet.instance != null
                 ? ZNet.instance.GetConnectedPeers().Select(p => SafeText.Clean(p.m_playerName, 40)).Where(n => n.Length > 0).ToList()
-                : new System.Collections.Generic.List<string>();
+                : new List<string>();
             var embed = Boards.Embed(title, names.Count == 0 ? "Nobody is on. The mead is getting warm."
                 : Phrases.Plural(names.Count, "player") + " on: " + string.Join(", ", names), 0x5B8C5A);
             var fields = JsonValue.NewArray();
