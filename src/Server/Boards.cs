@@ -295,7 +295,7 @@ namespace Skald.Server
         internal static JsonValue Footer(string text)
         {
             var footer = JsonValue.NewObject();
-            footer.Set("text", JsonValue.Of("Skald 0.5.2 · " + text));
+            footer.Set("text", JsonValue.Of("Skald " + SkaldPlugin.PluginVersion + " · " + text));
             return footer;
         }
 

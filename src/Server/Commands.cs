@@ -259,7 +259,7 @@ namespace Skald.Server
             return new List<string>
             {
                 "Most achievements: " + Board(players, delegate(PlayerRecord p) { return p.Unlocked.Count; }, delegate(int n) { return n + "/" + playerAchievements; }),
-                "Most time played: " + Board(players, delegate(PlayerRecord p) { return p.PlaytimeSeconds; }, (Func<double, string>)Hours),
+                "Most time played: " + Board(players, delegate(PlayerRecord p) { return p.PlaytimeSeconds; }, Hours),
                 "Most deaths: " + Board(players, delegate(PlayerRecord p) { return p.DeathCount; }, delegate(int n) { return n.ToString(); }),
                 "Longest streak: " + Board(players, delegate(PlayerRecord p) { return p.BestStreakWorldSeconds; }, delegate(double s) { return Phrases.Plural(Streaks.Days(s, dayLength), "day"); }),
             };

@@ -262,7 +262,7 @@ namespace Skald.Server
             request.Method = method;
             request.ContentType = "application/json";
             // Discord's API refuses clients without a User-Agent.
-            request.UserAgent = "Skald/0.5.2";
+            request.UserAgent = "Skald/" + SkaldPlugin.PluginVersion;
             request.Timeout = timeoutMs;
             request.ReadWriteTimeout = timeoutMs;
 

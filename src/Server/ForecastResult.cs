@@ -9,10 +9,10 @@ namespace Skald.Server
         /// <summary>Is there enough to say anything at all?</summary>
         public bool Enough;
 
-        /// <summary>The most recent total, in bytes.</summary>
+        /// <summary>The most recent count.</summary>
         public double Latest;
 
-        /// <summary>How fast it is growing, in bytes per day.</summary>
+        /// <summary>How fast it is growing, per day.</summary>
         public double SlopePerDay;
 
         /// <summary>What the whole series covers, in days.</summary>

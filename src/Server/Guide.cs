@@ -61,7 +61,7 @@ namespace Skald.Server
 
             sb.AppendLine("SKALD - GUIDE TO WRITING YOUR OWN");
             // The stamp uses the server's local clock. It shows which load last rewrote the file.
-            sb.AppendLine("Skald 0.5.2. Written "
+            sb.AppendLine("Skald " + SkaldPlugin.PluginVersion + ". Written "
                 + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + ".");
             sb.AppendLine();
             sb.AppendLine("This file is rewritten every time a world loads, from the game itself, so the");

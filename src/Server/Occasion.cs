@@ -1,8 +1,8 @@
 namespace Skald.Server
 {
     /// <summary>
-    /// What one player did, for the summary: one player's role through the day, which is what
-    /// a story cares about.
+    /// What an announcement was said for: who it happened to, and what it involved, for its
+    /// placeholders.
     /// </summary>
     internal struct Occasion
     {
