@@ -524,7 +524,7 @@ namespace Skald.Server
             string key = "hit:" + ((int)hitType).ToString();
 
             // One signature per hit: the table is scanned until a key turns up.
-            string[] extra = pool;
+            string[] lines = pool;
             // A matching signature adds its lines to the cause pool instead of replacing it. A
             // troll kill draws from the enemy-hit lines plus the troll lines, so it still comes
             // out varied.
@@ -534,13 +534,13 @@ namespace Skald.Server
                 var merged = new List<string>(pool.Length + signature.Value.Length);
                 merged.AddRange(pool);
                 merged.AddRange(signature.Value);
-                extra = merged.ToArray();
+                lines = merged.ToArray();
                 key = key + ":" + signature.Key;
             }
 
             // {player} is replaced before the killer name goes in, so a killer name that itself
             // contains "{player}" stays as written.
-            string message = Phrases.Pick(key, extra).Replace("{player}", player);
+            string message = Phrases.Pick(key, lines).Replace("{player}", player);
             if (message.Contains("{killer}"))
             {
                 // Null and empty killer names read alike, as "something unseen".

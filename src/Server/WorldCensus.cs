@@ -563,7 +563,7 @@ namespace Skald.Server
                 lines.Add(line);
             }
 
-            var most = now.Prefabs.OrderByDescending(k => k.Value).Take(6)
+            var most = now.Prefabs.OrderByDescending(k => k.Value).Take(TopPrefabs)
                 .Select(k => k.Key + " " + N(k.Value)).ToList();
             if (most.Count > 0)
             {
