@@ -457,7 +457,7 @@ namespace Skald.Client
 
         private static void Toast(string text)
         {
-            ClientDisplay.Show(Skald.Net.ShowStyle.Private, "Skald", text, null, ClientDisplay.DefaultSeconds, true);
+            ClientDisplay.Show(Skald.Net.ShowStyle.Private, "Skald", text, null);
         }
 
         private static void Header(RectTransform content, TMP_FontAsset font, string text)

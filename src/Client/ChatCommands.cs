@@ -61,7 +61,7 @@ namespace Skald.Client
                 if (!ClientReporter.Acked || ZRoutedRpc.instance == null)
                 {
                     ClientDisplay.Show(ShowStyle.Private, "Skald",
-                                             "Skald isn't running on this server, or hasn't connected yet.", null, ClientDisplay.DefaultSeconds, true);
+                                             "Skald isn't running on this server, or hasn't connected yet.", null);
                     // Returning false stops the game's own send, so a command is never shown in
                     // public chat even when it can't be delivered.
                     return false;

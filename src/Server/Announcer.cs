@@ -99,9 +99,9 @@ namespace Skald.Server
                 // Only a listen host's own player is no peer; one who has left gets nothing.
                 if (SkaldRuntime.HasLocalPlayer && peerUid == ZNet.GetUID())
                 {
-                    // This local fallback always shows for 4 seconds and always echoes to chat,
+                    // This local fallback always takes Show's defaults, 4 seconds with a chat line,
                     // whatever the banner settings are.
-                    ClientDisplay.Show(ShowStyle.Private, Label(), text, null, ClientDisplay.DefaultSeconds, true);
+                    ClientDisplay.Show(ShowStyle.Private, Label(), text, null);
                 }
                 return;
             }

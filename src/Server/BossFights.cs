@@ -54,8 +54,8 @@ namespace Skald.Server
 
             try
             {
-                // Anything but the protocol version is a report this server can't read, so it is dropped
-                // rather than half-parsed; the field order below must match what the client
+                // Anything but the protocol version is a report this server can't read, so it is
+                // dropped rather than half-parsed; the field order below must match what the client
                 // writes.
                 if (pkg.ReadInt() != Net.Protocol.Version)
                 {

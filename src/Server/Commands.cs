@@ -24,8 +24,8 @@ namespace Skald.Server
             string body;
             try
             {
-                // Anything other than the protocol version in the leading int is dropped without a reply or a log
-                // line; only read failures are logged.
+                // Anything other than the protocol version in the leading int is dropped without a
+                // reply or a log line; only read failures are logged.
                 if (pkg.ReadInt() != Net.Protocol.Version)
                 {
                     return;
